@@ -278,8 +278,8 @@ namespace MyDownloader.Core
         }
 
         /// <summary>
-        /// Spins until countie is below 5. The count is read only under obj, and flag1 makes the
-        /// thread sleep between checks instead of spinning.
+        /// Spins until countie is below 5, then takes a slot by raising it. The count is read
+        /// only under obj, and flag1 makes the thread sleep between checks instead of spinning.
         /// </summary>
         public static void WaitForFree()
         {
@@ -291,6 +291,7 @@ namespace MyDownloader.Core
                 {
                     if (countie < 5)
                     {
+                        countie++;
                         break;
                     }
                     flag1 = true;
@@ -1020,10 +1021,9 @@ namespace MyDownloader.Core
                                                              "bytes=" + initialPosition.ToString() + "-" +
                                                              endPosition.ToString());
                                                 var kk = sp.m_headers;
-                                                // The retry sends the headers exactly as stored on
-                                                // the new ResourceLocation, and url now points at
-                                                // the new link.
-                                                Data = rlorg.AdditionalResourceInfo.HEADERS;
+                                                // The retry sends the new link's headers with the
+                                                // Range line, and url now points at the new link.
+                                                Data = kk;
                                                 continue;
                                             }
                                         }
@@ -1092,7 +1092,7 @@ namespace MyDownloader.Core
                                                              "bytes=" + initialPosition.ToString() + "-" +
                                                              endPosition.ToString());
                                                 var kk = sp.m_headers;
-                                                Data = rlorg.AdditionalResourceInfo.HEADERS;
+                                                Data = kk;
                                                 continue;
                                             }
                                         }
@@ -1356,7 +1356,7 @@ namespace MyDownloader.Core
                                 var wr = new BinaryWriter(File.Open(SaveFileName, FileMode.Create));
                                 // Reads until the server closes the connection. A Read error
                                 // leaves the loop through the catch and gives false.
-                                while ((read = networkStream.Read(bufferRead, 0, tcpClient.ReceiveBufferSize)) > 0)
+                                while ((read = networkStream.Read(bufferRead, 0, bufferRead.Length)) > 0)
                                 {
                                     total += read;
                                     if (haveprogress)
@@ -1467,7 +1467,7 @@ namespace MyDownloader.Core
                                 var read = 0;
                                 var total = 0;
                                 var wr = new BinaryWriter(File.Open(SaveFileName, FileMode.Create));
-                                while ((read = sslStream.Read(bufferRead, 0, tcpClient.ReceiveBufferSize)) > 0)
+                                while ((read = sslStream.Read(bufferRead, 0, bufferRead.Length)) > 0)
                                 {
                                     total += read;
                                     if (haveprogress)
@@ -1648,10 +1648,10 @@ namespace MyDownloader.Core
                             }
                             else
                             {
-                                // code holds everything after the HTTP version and its space on
-                                // the status line. A status line that doesn't match gives an empty
-                                // code, because count2 is still 0 here.
-                                var mmm = Regex.Match(line, @"^[A-Z/1-9]+\x2E[0-9]+\x20(?<VALUE>.*)$");
+                                // code holds the three-digit status after the HTTP version and
+                                // its space on the status line. A status line that doesn't match
+                                // gives an empty code, because count2 is still 0 here.
+                                var mmm = Regex.Match(line, @"^[A-Z/1-9]+\x2E[0-9]+\x20(?<VALUE>[0-9]{3})");
                                 if (!mmm.Success && count2 > 0)
                                 {
                                     return false;

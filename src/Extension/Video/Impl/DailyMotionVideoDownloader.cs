@@ -48,7 +48,7 @@ namespace MyDownloader.Extension.Video.Impl
                 }
                 if (tmp == null || tmp.Length <= 0)
                     return (null);
-                url = tmp.Replace(@"\/", string.Empty);
+                url = tmp.Replace(@"\/", "/");
                 tmpRet.URL = url;
                 return tmpRet;
             }
