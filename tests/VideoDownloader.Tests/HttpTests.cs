@@ -1,6 +1,7 @@
 using System.IO;
 using System.Net.Security;
 using System.Net.Sockets;
+using System.Text;
 using MyDownloader.Core;
 using Xunit;
 
@@ -35,7 +36,7 @@ namespace VideoDownloader.Tests
             var progress = 0.0;
 
             Assert.True(UseIE.Program.httpreqflv(address, "GET /files/whole.mp4 HTTP/1.1\nHost: localhost\nConnection: close\n\n", file, ref lk, ref progress));
-            Assert.Equal(LocalServerBytes(body), File.ReadAllBytes(file));
+            Assert.Equal(Encoding.GetEncoding("iso-8859-1").GetBytes(body), File.ReadAllBytes(file));
             Assert.Equal(100.0, progress);
 
             Assert.False(UseIE.Program.httpreqflv("http://localhost/files/gone.mp4", "GET /files/gone.mp4 HTTP/1.1\r\nHost: localhost\r\n\r\n", file, ref lk, ref progress));
@@ -84,16 +85,6 @@ namespace VideoDownloader.Tests
             client.Close();
             Assert.Equal("http://localhost/files/fresh.mp4", rl.AdditionalResourceInfo.URL);
             Assert.Contains("\r\nRange: bytes=4-7\r\n", LocalServer.RequestsFor("/files/fresh.mp4")[0]);
-        }
-
-        private static byte[] LocalServerBytes(string text)
-        {
-            var bytes = new byte[text.Length];
-            for (var x = 0; x < text.Length; x++)
-            {
-                bytes[x] = (byte) text[x];
-            }
-            return bytes;
         }
     }
 }
