@@ -472,14 +472,15 @@ namespace MyDownloader.Core
                         // pass: url2 on the first try when it is set, otherwise url.
                         VideoConverter.GetJsForPage(url2.Length > 0 && firsttry != false ? url2 : url, out js, out fi, jscontrols, out removeaft, out addtourl);
                         // The suffix is added to whichever URL this pass uses, so later lookups
-                        // and the cache key see the extended URL.
+                        // and the cache key see the extended URL. A retry of the page URL that
+                        // already has it doesn't add it again.
                         if (addtourl.Length > 0)
                         {
                             if (url2.Length > 0 && firsttry != false)
                             {
                                 url2 += addtourl;
                             }
-                            else
+                            else if (firsttry || url2.Length > 0)
                             {
                                 url += addtourl;
                             }
@@ -491,7 +492,7 @@ namespace MyDownloader.Core
                         {
                             try
                             {
-                                fi = fi.Substring(9, fi.Length - 9);
+                                fi = fi.Substring(11, fi.Length - 11);
                                 if (fi.LastIndexOf("#") != -1)
                                 {
                                     fi = fi.Substring(0, fi.LastIndexOf("#"));
@@ -549,10 +550,11 @@ namespace MyDownloader.Core
                                 p.Start();
                             }
                             var waitor = DateTime.Now;
-                            var exited = true;
+                            var exited = false;
                             // The helper gets up to 80 seconds, polled every 100 ms. A shutdown
-                            // request or an aborted download stops the wait early and leaves
-                            // outputre empty, so no link is parsed.
+                            // request or an aborted download stops the wait early. A wait that
+                            // ends without the helper's exit leaves outputre empty, so no link is
+                            // parsed, and stops the helper.
                             while ((DateTime.Now - waitor).TotalSeconds < 80)
                             {
                                 if (p.WaitForExit(100))
@@ -570,6 +572,11 @@ namespace MyDownloader.Core
                             {
                                 outputre = p.StandardOutput.ReadToEnd();
                             }
+                            else
+                            {
+                                p.Kill();
+                            }
+                            p.Dispose();
                         }
                         // The helper prints the link and its request headers between fixed
                         // markers. Only the first match is used. Singleline lets both groups span
@@ -861,13 +868,14 @@ namespace MyDownloader.Core
                     // next address.
                     foreach (var ip in ips)
                     {
-                        var tcpClient = new TcpClient(ip.ToString(), scheme == "http" ? 80 : 443);
-                        tcpClient.SendTimeout = 1000;
-                        tcpClient.ReceiveTimeout = 1000;
+                        TcpClient tcpClient = null;
                         HttpWebResponse response = null;
                         Stream stream = null;
                         try
                         {
+                            tcpClient = new TcpClient(ip.ToString(), scheme == "http" ? 80 : 443);
+                            tcpClient.SendTimeout = 1000;
+                            tcpClient.ReceiveTimeout = 1000;
                             var sb = new StringBuilder();
                             var buf = new byte[8192];
                             var request = (HttpWebRequest) WebRequest.Create(url);
@@ -932,6 +940,10 @@ namespace MyDownloader.Core
                             if (stream != null)
                             {
                                 stream.Close();
+                            }
+                            if (tcpClient != null)
+                            {
+                                tcpClient.Close();
                             }
                         }
                     }
@@ -1306,6 +1318,7 @@ namespace MyDownloader.Core
                         if (scheme == "http")
                         {
                             NetworkStream networkStream = null;
+                            BinaryWriter wr = null;
                             try
                             {
                                 networkStream = tcpClient.GetStream();
@@ -1353,7 +1366,7 @@ namespace MyDownloader.Core
                                 var total = 0;
                                 // FileMode.Create truncates an existing file, so a failed download
                                 // leaves a partial file behind.
-                                var wr = new BinaryWriter(File.Open(SaveFileName, FileMode.Create));
+                                wr = new BinaryWriter(File.Open(SaveFileName, FileMode.Create));
                                 // Reads until the server closes the connection. A Read error
                                 // leaves the loop through the catch and gives false.
                                 while ((read = networkStream.Read(bufferRead, 0, bufferRead.Length)) > 0)
@@ -1409,6 +1422,10 @@ namespace MyDownloader.Core
                             }
                             finally
                             {
+                                if (wr != null)
+                                {
+                                    wr.Close();
+                                }
                                 if (lockedm)
                                 {
                                     Monitor.Exit(obj);
@@ -1421,6 +1438,7 @@ namespace MyDownloader.Core
                         else
                         {
                             SslStream sslStream = null;
+                            BinaryWriter wr = null;
                             try
                             {
                                 sslStream = new SslStream(tcpClient.GetStream(), false,
@@ -1466,7 +1484,7 @@ namespace MyDownloader.Core
                                 }
                                 var read = 0;
                                 var total = 0;
-                                var wr = new BinaryWriter(File.Open(SaveFileName, FileMode.Create));
+                                wr = new BinaryWriter(File.Open(SaveFileName, FileMode.Create));
                                 while ((read = sslStream.Read(bufferRead, 0, bufferRead.Length)) > 0)
                                 {
                                     total += read;
@@ -1515,6 +1533,10 @@ namespace MyDownloader.Core
                             }
                             finally
                             {
+                                if (wr != null)
+                                {
+                                    wr.Close();
+                                }
                                 sslStream.Close();
                                 tcpClient.Close();
                                 firstcall = false;

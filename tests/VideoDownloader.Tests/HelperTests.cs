@@ -1,4 +1,6 @@
+using System.Threading;
 using MyDownloader.Core;
+using MyDownloader.Extension.Video;
 using Xunit;
 
 namespace VideoDownloader.Tests
@@ -43,6 +45,56 @@ namespace VideoDownloader.Tests
             {
                 UseIE.Domain = domain;
             }
+        }
+
+        [Fact]
+        public void ScriptTableRulesShapeWhatTheHelperIsAsked()
+        {
+            // The FlashVideo pattern takes the text the link must hold from the page address.
+            var page = LocalServer.Page("/pages/flash/clip7", "<a href='http://localhost/files/other.mp4'><a href='http://localhost/files/clip7.mp4'>");
+            var flash = new VideoConverter.JsList { url = "pages/flash/", linkhas = "FlashVideo:(?<findurl>clip[0-9]+)#" };
+            // The suffix is put on the address once, also when the lookup tries it again.
+            var suffixed = LocalServer.Page("/pages/suffix", "no video");
+            LocalServer.Page("/pages/suffix/m", "no video either");
+            var suffix = new VideoConverter.JsList { url = "pages/suffix", addtourl = "/m" };
+            VideoConverter.listjs.Add(flash);
+            VideoConverter.listjs.Add(suffix);
+            try
+            {
+                Assert.Equal("http://localhost/files/clip7.mp4", UseIE.GetFlvLink(page, string.Empty, false, null).URL);
+                Assert.Null(UseIE.GetFlvLink(suffixed, string.Empty, false, null).URL);
+                Assert.Equal(2, LocalServer.RequestsFor("/pages/suffix/m").Count);
+            }
+            finally
+            {
+                VideoConverter.listjs.Remove(flash);
+                VideoConverter.listjs.Remove(suffix);
+            }
+        }
+
+        [Fact]
+        public void HelperIsStoppedOnAbortAndAfter80Seconds()
+        {
+            var slow = LocalServer.Hold("/pages/slow", "<a href='http://localhost/files/slow.mp4'>", 60000);
+            var aborted = new Downloader();
+            new Thread(delegate()
+            {
+                SpinWait.SpinUntil(() => LocalServer.RequestsFor("/pages/slow").Count > 0, 20000);
+                aborted.AbortMainThread = true;
+            }).Start();
+            Assert.Null(UseIE.GetFlvLink("http://localhost/pages/slow", string.Empty, false, aborted).URL);
+            Assert.True(slow.WaitOne(10000));
+
+            // The page comes after 85 seconds: the helper is stopped at 80, and its answer is
+            // not waited for.
+            var late = LocalServer.Hold("/pages/late", "<a href='http://localhost/files/late.mp4'>", 85000);
+            var waiting = new Downloader();
+            new Thread(delegate()
+            {
+                late.WaitOne();
+                waiting.AbortMainThread = true;
+            }) { IsBackground = true }.Start();
+            Assert.Null(UseIE.GetFlvLink("http://localhost/pages/late", string.Empty, false, waiting).URL);
         }
 
         [Fact]

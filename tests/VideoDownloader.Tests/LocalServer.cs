@@ -19,6 +19,7 @@ namespace VideoDownloader.Tests
     {
         private static readonly Dictionary<string, string> Responses = new Dictionary<string, string>();
         private static readonly List<string> Received = new List<string>();
+        private static readonly Dictionary<string, KeyValuePair<int, ManualResetEvent>> Held = new Dictionary<string, KeyValuePair<int, ManualResetEvent>>();
         private static readonly Encoding Bytes = Encoding.GetEncoding("iso-8859-1");
 
         static LocalServer()
@@ -56,6 +57,21 @@ namespace VideoDownloader.Tests
         }
 
         /// <summary>
+        /// Serves body with status 200 only after ms, unless the client closes the connection
+        /// first. The event is set when a client closes a connection held this way.
+        /// </summary>
+        public static ManualResetEvent Hold(string path, string body, int ms)
+        {
+            var closed = new ManualResetEvent(false);
+            lock (Responses)
+            {
+                Held[path] = new KeyValuePair<int, ManualResetEvent>(ms, closed);
+            }
+            Page(path, body);
+            return closed;
+        }
+
+        /// <summary>
         /// The requests received for path.
         /// </summary>
         public static List<string> RequestsFor(string path)
@@ -87,13 +103,20 @@ namespace VideoDownloader.Tests
                     }
                     var path = Uri.UnescapeDataString(target[1]);
                     string response;
+                    KeyValuePair<int, ManualResetEvent> held;
                     lock (Responses)
                     {
                         Received.Add(path + "\n" + request);
+                        Held.TryGetValue(path, out held);
                         if (!Responses.TryGetValue(path, out response))
                         {
                             response = "HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\nConnection: close\r\n\r\n";
                         }
+                    }
+                    if (held.Value != null && client.Client.Poll(held.Key * 1000, SelectMode.SelectRead) && client.Available == 0)
+                    {
+                        held.Value.Set();
+                        return;
                     }
                     var bytes = Bytes.GetBytes(response);
                     stream.Write(bytes, 0, bytes.Length);
