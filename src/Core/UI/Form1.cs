@@ -70,6 +70,7 @@ namespace MyDownloader.Core.UI
 
 		protected override void OnVisibleChanged(EventArgs e)
 		{
+			base.OnVisibleChanged(e);
 			// Static flag: while it is set, every instance snaps back to hidden whenever it
 			// becomes visible.
 			if (Form1.hidden)
@@ -141,10 +142,11 @@ namespace MyDownloader.Core.UI
 
 		public void SetMainText(string text)
 		{
+			Graphics graphics = null;
 			try
 			{
 				this.mainLabel.Text = text;
-				Graphics graphics = Graphics.FromHwnd(this.Handle);
+				graphics = Graphics.FromHwnd(this.Handle);
 				SizeF sizeF = graphics.MeasureString(text, this.mainLabel.Font);
 				if (((sizeF.Height <= (float)this.mainLabel.Height && sizeF.Width <= (float)this.mainLabel.Width) ? false : true))
 				{
@@ -172,6 +174,13 @@ namespace MyDownloader.Core.UI
 			catch (Exception ex)
 			{
 				UseIE.Log(ex.ToString());
+			}
+			finally
+			{
+				if (graphics != null)
+				{
+					graphics.Dispose();
+				}
 			}
 		}
 
@@ -207,10 +216,11 @@ namespace MyDownloader.Core.UI
 
 		public void SetSmallText(string text)
 		{
+			Graphics graphics = null;
 			try
 			{
 				this.smallLabel.Text = text;
-				Graphics graphics = Graphics.FromHwnd(this.Handle);
+				graphics = Graphics.FromHwnd(this.Handle);
 				SizeF sizeF = graphics.MeasureString(text, this.smallLabel.Font);
 				if (((sizeF.Height <= (float)this.smallLabel.Height && sizeF.Width <= (float)this.smallLabel.Width) ? false : true))
 				{
@@ -238,6 +248,13 @@ namespace MyDownloader.Core.UI
 			{
 				UseIE.Log(ex.ToString());
 			}
+			finally
+			{
+				if (graphics != null)
+				{
+					graphics.Dispose();
+				}
+			}
 		}
 
 		protected override void Dispose(bool disposing)
@@ -245,6 +262,10 @@ namespace MyDownloader.Core.UI
 			if (disposing && this.components != null)
 			{
 				this.components.Dispose();
+			}
+			if (disposing)
+			{
+				this.hideTimer.Dispose();
 			}
 			base.Dispose(disposing);
 		}
