@@ -230,13 +230,18 @@ namespace MyDownloader.Core
 
         /// <summary>
         /// Polls p2 every 100 ms until it exits or a shutdown is requested, then kills this
-        /// process. The message box appears only when the wait did not end because of a shutdown.
+        /// process. With no p2 to watch it waits for the shutdown alone. The message box appears
+        /// only when the wait did not end because of a shutdown.
         /// </summary>
         public static void WaitThread()
         {
             do
             {
-            } while (!p2.WaitForExit(100) && ShouldRun());
+                if (p2 == null)
+                {
+                    Thread.Sleep(100);
+                }
+            } while ((p2 == null || !p2.WaitForExit(100)) && ShouldRun());
             if (!isclosing())
             {
                 MessageBox.Show("**1");

@@ -24,6 +24,16 @@ namespace VideoDownloader.Tests
         }
 
         [Fact]
+        public void WaitThreadWithNoWatchedProcessWaitsForTheShutdown()
+        {
+            // Nothing asks for a shutdown here, so the thread must keep waiting; it would kill
+            // this process if it stopped.
+            var watcher = new Thread(UseIE.WaitThread) { IsBackground = true };
+            watcher.Start();
+            Assert.False(watcher.Join(500));
+        }
+
+        [Fact]
         public void HelperGetsAnAddressWithSpaceAndQuoteWhole()
         {
             var page = LocalServer.Page("/pages/odd name\"1", "<a href='http://localhost/files/odd.mp4'>");
